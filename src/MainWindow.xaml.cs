@@ -59,6 +59,8 @@ public partial class MainWindow : Window
         ApplyTheme();
         ApplyLanguage();
         UpdateLicenseUi();
+        // The title bar can only follow the theme once the window has its handle.
+        SourceInitialized += (_, _) => ApplyTheme();
         SystemEvents.UserPreferenceChanged += SystemPreferenceChanged;
         Closed += (_, _) =>
         {
@@ -203,6 +205,7 @@ public partial class MainWindow : Window
             // reference updates at once.
             Application.Current.Resources[name] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));
         }
+        WindowTitleBar.Apply(this, dark);
     }
 
     private void ApplyLanguage()
@@ -319,15 +322,15 @@ public partial class MainWindow : Window
     private void Add(ObservableCollection<IconTarget> items, IconTarget target)
     {
         target.SetLanguage(_english);
-        var assigned = AssignmentStore.GetIconPath(target);
+        var assigned = PackageCatalog.GetIconPath(target);
         // An entry in the store with no icon path is filled in from the icon that is set now, and
         // that path is recorded. The next load then does not need to read it again.
-        if (string.IsNullOrWhiteSpace(assigned) && AssignmentStore.Contains(target))
+        if (string.IsNullOrWhiteSpace(assigned) && PackageCatalog.Contains(target))
         {
             assigned = TargetService.CurrentIconPath(target);
             if (!string.IsNullOrWhiteSpace(assigned))
             {
-                AssignmentStore.Record(target, assigned);
+                PackageCatalog.Record(target, assigned);
             }
         }
         if (!string.IsNullOrWhiteSpace(assigned))
@@ -500,8 +503,8 @@ public partial class MainWindow : Window
             var target = Path.Combine(dir, hash + ".ico");
             IcoConverter.CreateIcon(source, target);
             SetShortcutWithElevation(item.Path, target);
-            ShortcutService.RefreshShellIcons();
-            item.Icon = ShortcutService.LoadIconFile(target) ?? ShortcutService.GetShellIcon(item.Path);
+            ShellService.RefreshIcons();
+            item.Icon = ShellService.GetIconFromLocation(target + ",0") ?? ShortcutService.GetShellIcon(item.Path);
             StatusText.Text = T($"Icon von „{item.Name}“ wurde ersetzt.",
                                 $"The icon for “{item.Name}” was replaced.");
         }
@@ -577,7 +580,7 @@ public partial class MainWindow : Window
             ApplyWithElevation(target, icon, false);
             // The assignment is recorded only after the apply step succeeds. A denied or failed
             // change therefore leaves the store untouched.
-            AssignmentStore.Record(target, icon);
+            PackageCatalog.Record(target, icon);
             target.Icon = ShellService.GetIconFromLocation(icon + ",0");
             StatusText.Text = T($"Icon für „{target.Name}“ gespeichert.",
                                 $"Icon for “{target.Name}” saved.");
@@ -597,7 +600,7 @@ public partial class MainWindow : Window
         try
         {
             ApplyWithElevation(target, null, true);
-            AssignmentStore.Remove(target);
+            PackageCatalog.Remove(target.Id);
             StatusText.Text = T($"Windows-Standard für „{target.Name}“ wiederhergestellt.",
                                 $"Windows default for “{target.Name}” restored.");
         }
@@ -615,7 +618,7 @@ public partial class MainWindow : Window
             return;
         }
         var managed = SystemTargets.Concat(AppTargets).Concat(FileTypeTargets)
-            .Where(target => TargetService.IsManaged(target) || AssignmentStore.Contains(target)).ToList();
+            .Where(target => TargetService.IsManaged(target) || PackageCatalog.Contains(target)).ToList();
         if (managed.Count == 0)
         {
             MessageBox.Show(T("Keine von Pro verwalteten Änderungen gefunden.",
@@ -640,7 +643,7 @@ public partial class MainWindow : Window
         {
             foreach (var target in managed)
             {
-                try { TargetService.Reset(target); AssignmentStore.Remove(target); }
+                try { TargetService.Reset(target); PackageCatalog.Remove(target.Id); }
                 catch (Exception ex) when (target.Kind == IconTargetKind.Shortcut && AccessDenied(ex)) { elevated.Add(target); }
                 catch (Exception ex) when (target.Kind == IconTargetKind.MachineShellIcon && AccessDenied(ex)) { machineElevated.Add(target); }
                 catch { failed++; }
@@ -650,12 +653,12 @@ public partial class MainWindow : Window
         {
             // When the batch elevation fails, every shortcut in it counts as failed. Their
             // assignments stay recorded, so a later Reset all picks them up again.
-            try { ResetShortcutsElevated(elevated); foreach (var target in elevated) AssignmentStore.Remove(target); }
+            try { ResetShortcutsElevated(elevated); foreach (var target in elevated) PackageCatalog.Remove(target.Id); }
             catch { failed += elevated.Count; }
         }
         foreach (var target in machineElevated)
         {
-            try { ApplyWithElevation(target, null, true); AssignmentStore.Remove(target); }
+            try { ApplyWithElevation(target, null, true); PackageCatalog.Remove(target.Id); }
             catch { failed++; }
         }
         StatusText.Text = failed == 0

@@ -37,6 +37,12 @@ internal static class PackageCatalog
     public static void Record(IconTarget target, string icon)
         => Put(new PackageCatalogEntry(target.Id, target.Kind.ToString(), target.Name, Portable(target.Path ?? target.RegistrySubKey ?? target.Id), icon));
 
+    public static bool Contains(IconTarget target)
+        => All().Any(x => x.Id.Equals(target.Id, StringComparison.OrdinalIgnoreCase));
+
+    public static string? GetIconPath(IconTarget target)
+        => All().FirstOrDefault(x => x.Id.Equals(target.Id, StringComparison.OrdinalIgnoreCase))?.IconPath;
+
     public static void RecordShortcut(string path, string name, string icon)
         => Put(new PackageCatalogEntry("shortcut:" + path, "Shortcut", name, Portable(path), icon));
 

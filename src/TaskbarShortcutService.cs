@@ -12,7 +12,7 @@ internal static class TaskbarShortcutService
 
     public static string? GetTargetPath(string shortcutPath) => GetWshProperty(shortcutPath, "TargetPath");
 
-    private static string? GetWshProperty(string shortcutPath, string property)
+    internal static string? GetWshProperty(string shortcutPath, string property)
     {
         if (!shortcutPath.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
             return null;
@@ -74,7 +74,7 @@ internal static class TaskbarShortcutService
         return score;
     }
 
-    private static void Release(object? value)
+    internal static void Release(object? value)
     {
         if (value is not null && Marshal.IsComObject(value)) Marshal.FinalReleaseComObject(value);
     }
