@@ -1,5 +1,9 @@
 using System.IO;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// The tests share the data folder, the console and environment variables.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IconChanger2026.Tests;
 
