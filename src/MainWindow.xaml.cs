@@ -137,9 +137,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            return Registry.CurrentUser.OpenSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")
-                ?.GetValue("AppsUseLightTheme") is int lightTheme && lightTheme == 0;
+            using var key = Registry.CurrentUser.OpenSubKey(
+                @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+            return key?.GetValue("AppsUseLightTheme") is int lightTheme && lightTheme == 0;
         }
         catch
         {

@@ -20,7 +20,7 @@ internal static class OriginalValueStore
     {
         lock (Sync)
         {
-            var all = All();
+            var all = All(strict: true);
             if (all.ContainsKey(id)) return;
             all[id] = UndoSupport.PreserveIconLocation(value);
             Directory.CreateDirectory(AppPaths.DataRoot);
@@ -33,12 +33,13 @@ internal static class OriginalValueStore
         lock (Sync) return All().GetValueOrDefault(id);
     }
 
-    static Dictionary<string, string> All()
+    // Capture reads strictly, so an unreadable file is not replaced by one with a single entry.
+    static Dictionary<string, string> All(bool strict = false)
     {
         try
         {
             return File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? [] : [];
         }
-        catch { return []; }
+        catch when (!strict) { return []; }
     }
 }

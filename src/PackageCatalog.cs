@@ -10,7 +10,9 @@ internal static class PackageCatalog
     static readonly string BuilderFilePath = Path.Combine(Root, "builder-catalog.json");
     static readonly object Sync = new();
 
-    public static List<PackageCatalogEntry> All()
+    // Put and Remove read strictly: a list read from an unreadable file as empty would replace
+    // every entry in it when saved.
+    public static List<PackageCatalogEntry> All(bool strict = false)
     {
         lock (Sync)
         {
@@ -18,11 +20,11 @@ internal static class PackageCatalog
             {
                 return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<PackageCatalogEntry>>(File.ReadAllText(FilePath)) ?? [] : [];
             }
-            catch { return []; }
+            catch when (!strict) { return []; }
         }
     }
 
-    public static List<PackageCatalogEntry> BuilderAll()
+    public static List<PackageCatalogEntry> BuilderAll(bool strict = false)
     {
         lock (Sync)
         {
@@ -30,7 +32,7 @@ internal static class PackageCatalog
             {
                 return File.Exists(BuilderFilePath) ? JsonSerializer.Deserialize<List<PackageCatalogEntry>>(File.ReadAllText(BuilderFilePath)) ?? [] : [];
             }
-            catch { return []; }
+            catch when (!strict) { return []; }
         }
     }
 
@@ -56,7 +58,7 @@ internal static class PackageCatalog
     {
         lock (Sync)
         {
-            var all = All();
+            var all = All(strict: true);
             all.RemoveAll(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
             Save(all);
         }
@@ -81,7 +83,7 @@ internal static class PackageCatalog
     {
         lock (Sync)
         {
-            var all = BuilderAll();
+            var all = BuilderAll(strict: true);
             all.RemoveAll(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
             SaveBuilder(all);
         }
@@ -96,7 +98,7 @@ internal static class PackageCatalog
     {
         lock (Sync)
         {
-            var all = All();
+            var all = All(strict: true);
             all.RemoveAll(x => x.Id.Equals(entry.Id, StringComparison.OrdinalIgnoreCase));
             all.Add(entry);
             Save(all);
@@ -107,7 +109,7 @@ internal static class PackageCatalog
     {
         lock (Sync)
         {
-            var all = BuilderAll();
+            var all = BuilderAll(strict: true);
             all.RemoveAll(x => x.Id.Equals(entry.Id, StringComparison.OrdinalIgnoreCase));
             all.Add(entry);
             SaveBuilder(all);
@@ -135,7 +137,7 @@ internal static class PackageCatalog
         }.Where(x => !string.IsNullOrWhiteSpace(x.Item1)).OrderByDescending(x => x.Item1.Length))
         {
             var (root, name) = item;
-            if (path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return name + path[root.Length..];
+            if (path.StartsWith(root, StringComparison.OrdinalIgnoreCase) && (path.Length == root.Length || path[root.Length] is '\\' or '/')) return name + path[root.Length..];
         }
         return path;
     }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using System.Text.Json;
 using Xunit;
 
 namespace IconChanger2026.Tests;
@@ -36,5 +37,19 @@ public class PackageTests
         }
         Assert.Throws<InvalidDataException>(() => EditionPackageService.Inspect(package, [target]));
         PackageCatalog.Remove(target.Id);
+    }
+
+    [Fact]
+    public void UnreadableCatalogIsNeitherOverwrittenNorEmptied()
+    {
+        var file = Path.Combine(PackageCatalog.Root, "package-catalog.json");
+        Directory.CreateDirectory(PackageCatalog.Root);
+        File.WriteAllText(file, "[{\"Id\":");
+        var target = new IconTarget { Id = "type:.txt", Kind = IconTargetKind.FileType, GermanName = ".txt", EnglishName = ".txt" };
+
+        Assert.Throws<JsonException>(() => PackageCatalog.Record(target, "txt.ico"));
+        Assert.Throws<JsonException>(() => PackageCatalog.Remove(target.Id));
+        Assert.Equal("[{\"Id\":", File.ReadAllText(file));
+        File.Delete(file);
     }
 }
