@@ -1,9 +1,3 @@
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
-using Microsoft.Win32;
-
 namespace IconChanger2026;
 
 /// <summary>

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 namespace IconChanger2026;
 
